@@ -32,6 +32,11 @@ namespace Galsarel.Workgroup.CustomInstall
         private const string CompanyName = "Galsarel Networks";
         private const string ShortAppName = "Galsarel";
 
+        /// <summary>
+        /// The application's key in HKLM, shared by LoadIniFile and WriteTrialInstallDate.
+        /// </summary>
+        public const string AppRegistryKey = @"Software\" + CompanyName + @"\" + ShortAppName;
+
         private const string LogFileFolder = "Log Files";
         private const string LogFileName = "InstallLog.txt";
         private string m_LogFilePath;
