@@ -24,7 +24,7 @@ namespace GalsarelTests
         private String m_Log;
 
 
-        private static String NewDir()
+        internal static String NewDir()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "GalsarelTests", Guid.NewGuid().ToString())).FullName;
         }

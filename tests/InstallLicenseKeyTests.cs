@@ -27,16 +27,10 @@ namespace GalsarelTests
         }
 
 
-        private static String NewDir()
-        {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "GalsarelTests", Guid.NewGuid().ToString())).FullName;
-        }
-
-
         [Fact]
         public void WritesKeyIntoTargetDirOverwritingExistingFile()
         {
-            String dir = NewDir();
+            String dir = CustomInstallTests.NewDir();
             File.WriteAllText(Path.Combine(dir, "LicenseKey.txt"), "OLD-KEY");
 
             Assert.Equal(0, Run(dir, "TargetDir=\"" + dir + "\" LicenseKey=ABCD-1234"));
@@ -50,7 +44,7 @@ namespace GalsarelTests
         [InlineData("TargetDir={0}/missing LicenseKey=ABCD-1234")]
         public void MissingArgumentOrFolderGivesOneAndWritesNothing(String args)
         {
-            String dir = NewDir();
+            String dir = CustomInstallTests.NewDir();
 
             Assert.Equal(1, Run(dir, String.Format(args, dir)));
             Assert.Empty(Directory.GetFileSystemEntries(dir));
