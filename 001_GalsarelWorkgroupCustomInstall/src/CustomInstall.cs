@@ -410,12 +410,13 @@ namespace Galsarel.Workgroup.CustomInstall
 
         private void StopGalsarelAdminService()
         {
-            // Only stops the service if the running PwsSvc executable lives in TargetDir. Stop
-            // returns without waiting for the service to finish stopping.
+            // Only stops the service if the running PwsSvc executable lives in TargetDir, and
+            // waits for it to finish stopping before its files are removed.
             if (CheckProcessRunning(TargetDir, "PwsSvc"))
             {
                 ServiceController sc = new ServiceController("PwsSvc");
                 sc.Stop();
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
             
         }
@@ -463,12 +464,26 @@ namespace Galsarel.Workgroup.CustomInstall
                 String processPath = Path.Combine(installDir, procName + ".exe");
                 foreach (Process process in processes)
                 {
-                    // MainModule can throw for processes this one cannot inspect, such as those of
-                    // other users or of different bitness, and that ends this check with an
-                    // exception.
-                    if (process.MainModule != null)
+                    // MainModule throws for processes this one cannot inspect, such as those of
+                    // other users or of different bitness, or ones that have exited; such a
+                    // process is skipped.
+                    ProcessModule mainModule;
+                    try
                     {
-                        String path = process.MainModule.FileName;
+                        mainModule = process.MainModule;
+                    }
+                    catch (Win32Exception)
+                    {
+                        continue;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue;
+                    }
+
+                    if (mainModule != null)
+                    {
+                        String path = mainModule.FileName;
                         if (path != null)
                         {
                             if (String.Compare(processPath, path, StringComparison.OrdinalIgnoreCase) == 0)
