@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj
-for dir in 001_GalsarelWorkgroupCustomInstall/bin/Debug/net48 tests/bin/Debug/net48; do
+for dir in Galsarel.Workgroup.CustomInstall/bin/Debug/net48 tests/bin/Debug/net48; do
     gcc -shared -fPIC -o "$dir/libCGO_INST_Rel.so" stubs/CGO_INST_Rel.c
 done
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
